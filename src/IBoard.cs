@@ -7,10 +7,10 @@ namespace ReversiLib
     {
         // Játéktábla adatai
         int Width { get; }
+        int Height { get; }
         /// <summary>
         /// Tiles holds 0 for empty, 1 for Black, 2 for White.
         /// </summary>
-        int Height { get; }
         int[,] Tiles { get; }
         int CurrentCol { get; }
         int[] Count { get; }
