@@ -271,7 +271,7 @@ namespace ReversiLib
         /// Up to this many discs on the board (23) the opening tables are used; after that the late
         /// tables apply.
         /// </summary>
-        private const int Opening = 55 - 32;
+        private const int Opening = 23;
 
         /// <summary>
         /// These are static and shared by every Board, so two computer moves running at once at
@@ -322,30 +322,23 @@ namespace ReversiLib
         /// </summary>
         private static void InitStaticEvaluationData()
         {
-            var a = 100;
-            var b = 5;
-            var c = -10;
-            var d = -25;
-            var e = 0;
-            var f = 1;
-
-            var tileValues0 = new int[4, 4]
+            var emptyCornerOpening = new int[4, 4]
             {
-                { a, c, b, e },
-                { c, d, e, f },
-                { b, e, f, f },
-                { e, f, f, f }
+                { 100, -10, 5, 0 },
+                { -10, -25, 0, 1 },
+                { 5, 0, 1, 1 },
+                { 0, 1, 1, 1 }
             };
 
-            var tileValues1 = new int[4, 4]
+            var emptyCornerLate = new int[4, 4]
             {
-                { a, c, 10, 1 },
-                { c, d, 1, 1 },
+                { 100, -10, 10, 1 },
+                { -10, -25, 1, 1 },
                 { 10, 1, 1, 1 },
                 { 1, 1, 1, 1 }
             };
 
-            var tileValues2 = new int[4, 4]
+            var takenCorner = new int[4, 4]
             {
                 { 145, 5, 5, 5 },
                 { 5, 1, 1, 1 },
@@ -354,10 +347,10 @@ namespace ReversiLib
             };
 
             // Once a corner is taken, opening and late play share one table.
-            var tileValues = new int[2][][,]
+            var quarterValues = new int[2][][,]
             {
-                new int[2][,] { tileValues0, tileValues1 },
-                new int[2][,] { tileValues2, tileValues2 }
+                new int[2][,] { emptyCornerOpening, emptyCornerLate },
+                new int[2][,] { takenCorner, takenCorner }
             };
 
             Board.tileValues = new int[2][][,];
@@ -373,10 +366,10 @@ namespace ReversiLib
                     {
                         for (int j = 0; j < 4; j++)
                         {
-                            Board.tileValues[k][l][i, j] = tileValues[k][l][i, j];
-                            Board.tileValues[k][l][7 - i, j] = tileValues[k][l][i, j];
-                            Board.tileValues[k][l][i, 7 - j] = tileValues[k][l][i, j];
-                            Board.tileValues[k][l][7 - i, 7 - j] = tileValues[k][l][i, j];
+                            Board.tileValues[k][l][i, j] = quarterValues[k][l][i, j];
+                            Board.tileValues[k][l][7 - i, j] = quarterValues[k][l][i, j];
+                            Board.tileValues[k][l][i, 7 - j] = quarterValues[k][l][i, j];
+                            Board.tileValues[k][l][7 - i, 7 - j] = quarterValues[k][l][i, j];
                         }
                     }
                 }

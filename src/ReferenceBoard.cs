@@ -281,19 +281,12 @@ namespace ReversiLib
         /// </summary>
         private static void InitStaticEvaluationData()
         {
-            var a = 100;
-            var b = 10;
-            var c = -10;
-            var d = -15;
-            var e = 5;
-            var f = 1;
-
-            var tileValues = new int[4, 4] 
+            var quarterValues = new int[4, 4] 
             {
-                { a, c, b, e },
-                { c, d, f, f },
-                { b, f, f, f },
-                { e, f, f, f }
+                { 100, -10, 10, 5 },
+                { -10, -15, 1, 1 },
+                { 10, 1, 1, 1 },
+                { 5, 1, 1, 1 }
             };
 
             ReferenceBoard.tileValues = new int[8, 8];
@@ -301,10 +294,10 @@ namespace ReversiLib
             {
                 for (int j = 0; j < 4; j++)
                 {
-                    ReferenceBoard.tileValues[i, j] = tileValues[i, j];
-                    ReferenceBoard.tileValues[7 - i, j] = tileValues[i, j];
-                    ReferenceBoard.tileValues[i, 7 - j] = tileValues[i, j];
-                    ReferenceBoard.tileValues[7 - i, 7 - j] = tileValues[i, j];
+                    ReferenceBoard.tileValues[i, j] = quarterValues[i, j];
+                    ReferenceBoard.tileValues[7 - i, j] = quarterValues[i, j];
+                    ReferenceBoard.tileValues[i, 7 - j] = quarterValues[i, j];
+                    ReferenceBoard.tileValues[7 - i, 7 - j] = quarterValues[i, j];
                 }
             }
         }
