@@ -466,16 +466,16 @@ namespace ReversiLib
             {
                 int valueMe = -Win;
                 int valueOther = Win;
-                foreach (var b in newValidMoves)
+                foreach (var reply in newValidMoves)
                 {
                     var tmpBoard = new Board(newBoard);
-                    var vm = tmpBoard.EvaluateMove(b, iterations / newValidMoves.Count - 1, depth);
+                    var result = tmpBoard.EvaluateMove(reply, iterations / newValidMoves.Count - 1, depth);
                     // Each child result is already from the point of view of the player to move on
                     // newBoard, so the greatest difference is the best reply.
-                    if (vm.ValueMe - vm.ValueOther > valueMe - valueOther)
+                    if (result.ValueMe - result.ValueOther > valueMe - valueOther)
                     {
-                        valueMe = vm.ValueMe;
-                        valueOther = vm.ValueOther;
+                        valueMe = result.ValueMe;
+                        valueOther = result.ValueOther;
                     }
 
                     // A forced win cannot be improved on, so the remaining replies are not
@@ -498,10 +498,10 @@ namespace ReversiLib
                 }
             }
 
-            var cvs = newBoard.ComputeBoardValues();
+            var values = newBoard.ComputeBoardValues();
 
             // Static scoring uses the colour that made the move, not newBoard's current colour.
-            return new EvaluationResult { Move = move, ValueMe = cvs[_currentCol], ValueOther = cvs[3 - _currentCol] };
+            return new EvaluationResult { Move = move, ValueMe = values[_currentCol], ValueOther = values[3 - _currentCol] };
         }
 
         /// <summary>
@@ -536,8 +536,8 @@ namespace ReversiLib
             var scores = new int[3];
             // Example: 23 discs is still opening (0); 24 or more is late play (1).
             int progress = _count[Black] + _count[White] <= Opening ? 0 : 1;
-            int initialMove = _tiles[0, 0] == None ? 0 : 1;
-            var tileDescr = tileValues[initialMove][progress];
+            int cornerTaken = _tiles[0, 0] == None ? 0 : 1;
+            var tileDescr = tileValues[cornerTaken][progress];
             for (int i = 0; i < 4; i++)
             {
                 for (int j = 0; j < 4; j++)
@@ -546,8 +546,8 @@ namespace ReversiLib
                 }
             }
 
-            initialMove = _tiles[7, 0] == None ? 0 : 1;
-            tileDescr = tileValues[initialMove][progress];
+            cornerTaken = _tiles[7, 0] == None ? 0 : 1;
+            tileDescr = tileValues[cornerTaken][progress];
             for (int i = 4; i < 8; i++)
             {
                 for (int j = 0; j < 4; j++)
@@ -556,8 +556,8 @@ namespace ReversiLib
                 }
             }
 
-            initialMove = _tiles[0, 7] == None ? 0 : 1;
-            tileDescr = tileValues[initialMove][progress];
+            cornerTaken = _tiles[0, 7] == None ? 0 : 1;
+            tileDescr = tileValues[cornerTaken][progress];
             for (int i = 0; i < 4; i++)
             {
                 for (int j = 4; j < 8; j++)
@@ -566,8 +566,8 @@ namespace ReversiLib
                 }
             }
 
-            initialMove = _tiles[7, 7] == None ? 0 : 1;
-            tileDescr = tileValues[initialMove][progress];
+            cornerTaken = _tiles[7, 7] == None ? 0 : 1;
+            tileDescr = tileValues[cornerTaken][progress];
             for (int i = 4; i < 8; i++)
             {
                 for (int j = 4; j < 8; j++)

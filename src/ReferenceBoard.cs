@@ -378,14 +378,14 @@ namespace ReversiLib
             {
                 int valueMe = -Win;
                 int valueOther = Win;
-                foreach (var b in newValidMoves)
+                foreach (var reply in newValidMoves)
                 {
                     var tmpBoard = new ReferenceBoard(newBoard);
-                    var vm = tmpBoard.EvaluateMove(b, iterations / newValidMoves.Count - 1, depth); 
-                    if (vm.ValueMe - vm.ValueOther > valueMe - valueOther)
+                    var result = tmpBoard.EvaluateMove(reply, iterations / newValidMoves.Count - 1, depth); 
+                    if (result.ValueMe - result.ValueOther > valueMe - valueOther)
                     {
-                        valueMe = vm.ValueMe;
-                        valueOther = vm.ValueOther;
+                        valueMe = result.ValueMe;
+                        valueOther = result.ValueOther;
                     }
 
                     if (valueMe == Win)
@@ -405,9 +405,9 @@ namespace ReversiLib
                 }
             }
 
-            var cvs = newBoard.ComputeBoardValues();
+            var values = newBoard.ComputeBoardValues();
             
-            return new EvaluationResult { Move = move, ValueMe = cvs[_currentCol], ValueOther = cvs[3 - _currentCol] };
+            return new EvaluationResult { Move = move, ValueMe = values[_currentCol], ValueOther = values[3 - _currentCol] };
         }
 
         /// <summary>

@@ -94,9 +94,9 @@ namespace ReversiLib
             List<Position> moves = new List<Position>(10);
 
             // The first array index is x, the same as in Put and IsValidMove.
-            for (int i = 0; i < height; i++)
+            for (int i = 0; i < width; i++)
             {
-                for (int j = 0; j < width; j++)
+                for (int j = 0; j < height; j++)
                 {
                     // Csak üres helyet vizsgálunk
                     if (_tiles[i, j] == None)
@@ -311,12 +311,12 @@ namespace ReversiLib
         // Inicializálja a a mezők (pontozási) értéktábláját
         static void InitStaticEvaluationData()
         {
-            int[,] a1 = { { 100, -10, 5, 0 }, { -10, -25, 0, 1 }, { 5, 0, 1, 1 }, { 0, 1, 1, 1 } };
-            int[,] a2 = { { 100, -10, 10, 1 }, { -10, -25, 1, 1 }, { 10, 1, 1, 1 }, { 1, 1, 1, 1 } };
-            int[,] b = { { 145, 5, 5, 5 }, { 5, 1, 1, 1 }, { 5, 1, 1, 1}, { 5, 1, 1, 1} };
-            // The first index of c is corner empty (a1/a2) or corner occupied (b). The second
-            // index is the game phase.
-            int[][][,] c = { new int[][,] { a1, a2 }, new int[][,] { b, b } };
+            int[,] emptyCornerOpening = { { 100, -10, 5, 0 }, { -10, -25, 0, 1 }, { 5, 0, 1, 1 }, { 0, 1, 1, 1 } };
+            int[,] emptyCornerLate = { { 100, -10, 10, 1 }, { -10, -25, 1, 1 }, { 10, 1, 1, 1 }, { 1, 1, 1, 1 } };
+            int[,] takenCorner = { { 145, 5, 5, 5 }, { 5, 1, 1, 1 }, { 5, 1, 1, 1}, { 5, 1, 1, 1} };
+            // The first index of quarterValues is corner empty (emptyCornerOpening, emptyCornerLate)
+            // or corner occupied (takenCorner). The second index is the game phase.
+            int[][][,] quarterValues = { new int[][,] { emptyCornerOpening, emptyCornerLate }, new int[][,] { takenCorner, takenCorner } };
 
             // Különböző esetekben meghatározza a mezők értékét a fenntiek szerint
             tileValues = new int[2][][,];
@@ -335,10 +335,10 @@ namespace ReversiLib
                         {
                             // The 4x4 table is mirrored into all four quadrants, so for example
                             // [0,0], [7,0], [0,7] and [7,7] all get the corner value.
-                            tileValues[i][j][k, l] = c[i][j][k, l];
-                            tileValues[i][j][7 - k, l] = c[i][j][k, l];
-                            tileValues[i][j][k, 7 - l] = c[i][j][k, l];
-                            tileValues[i][j][7 - k, 7 - l] = c[i][j][k, l];
+                            tileValues[i][j][k, l] = quarterValues[i][j][k, l];
+                            tileValues[i][j][7 - k, l] = quarterValues[i][j][k, l];
+                            tileValues[i][j][k, 7 - l] = quarterValues[i][j][k, l];
+                            tileValues[i][j][7 - k, 7 - l] = quarterValues[i][j][k, l];
                         }
                     }
                 }
@@ -352,11 +352,11 @@ namespace ReversiLib
             // Up to Opening (23) pieces on the board, the early-game table is used; after that,
             // the late table. Index 0 of value collects the weights of empty cells and is not read
             // by callers.
-            int i = _count[Black] + _count[White] <= Opening ? 0 : 1;
+            int phase = _count[Black] + _count[White] <= Opening ? 0 : 1;
             // Each 4x4 quadrant is scored with the table matching whether its own corner is
             // occupied. An empty corner makes the cells next to it negative (-10, -25).
-            int j = _tiles[0, 0] == None ? 0 : 1;
-            int[,] currentTileValues = tileValues[j][i];
+            int cornerTaken = _tiles[0, 0] == None ? 0 : 1;
+            int[,] currentTileValues = tileValues[cornerTaken][phase];
             for (int k=0; k<4; k++)
             {
                 for (int l=0; l<4; l++)
@@ -365,8 +365,8 @@ namespace ReversiLib
                 }
             }
 
-            j = _tiles[7, 0] == None ? 0 : 1;
-            currentTileValues = tileValues[j][i];
+            cornerTaken = _tiles[7, 0] == None ? 0 : 1;
+            currentTileValues = tileValues[cornerTaken][phase];
             for (int k = 4; k < 8; k++)
             {
                 for (int l = 0; l < 4; l++)
@@ -375,8 +375,8 @@ namespace ReversiLib
                 }
             }
 
-            j = _tiles[0, 7] == None ? 0 : 1;
-            currentTileValues = tileValues[j][i];
+            cornerTaken = _tiles[0, 7] == None ? 0 : 1;
+            currentTileValues = tileValues[cornerTaken][phase];
             for (int k = 0; k < 4; k++)
             {
                 for (int l = 4; l < 8; l++)
@@ -385,8 +385,8 @@ namespace ReversiLib
                 }
             }
 
-            j = _tiles[7, 7] == None ? 0 : 1;
-            currentTileValues = tileValues[j][i];
+            cornerTaken = _tiles[7, 7] == None ? 0 : 1;
+            currentTileValues = tileValues[cornerTaken][phase];
             for (int k = 4; k < 8; k++)
             {
                 for (int l = 4; l < 8; l++)
@@ -492,12 +492,12 @@ namespace ReversiLib
                 // Gép lépései
                 foreach (Position pos in moves)
                 {
-                    TestBoard nextMove = new TestBoard(boardCopy);
+                    TestBoard replyBoard = new TestBoard(boardCopy);
                     // The remaining budget is split evenly among the replies. For example, 2500
                     // iterations over 10 replies leaves 249 for each one. Once a branch's budget
                     // drops to zero or below, that branch gets a static evaluation instead of a
                     // deeper search.
-                    EvaluationResult result = nextMove.EvaluateMove(pos, iterations / moves.Count - 1, depth);
+                    EvaluationResult result = replyBoard.EvaluateMove(pos, iterations / moves.Count - 1, depth);
                     // The child result is scored from the replying side's view, so this keeps the
                     // reply that is best for that side. The starting values Win/-Win give a margin
                     // of -2*Win, so the first reply always replaces them.
@@ -520,10 +520,10 @@ namespace ReversiLib
             // Nincs hátrébbi keresés - kiértékelés vége
             {
                 // Rögtön számolom
-                int[] board = boardCopy.ComputeBoardValues();
+                int[] values = boardCopy.ComputeBoardValues();
 
                 // Eredmény előkészítése
-                return new EvaluationResult() { Move = move, ValueMe = board[_currentCol], ValueOther = board[3 - _currentCol] };
+                return new EvaluationResult() { Move = move, ValueMe = values[_currentCol], ValueOther = values[3 - _currentCol] };
             }
         }
 
