@@ -164,7 +164,7 @@ namespace ReversiLib
             y = y + yInc;
 
             // An empty square or the board edge ends the run without a capture.
-            while (x >= 0 && x < width && y >= 0 && y < height && _tiles[x, y] != 0)
+            while (x >= 0 && x < width && y >= 0 && y < height && _tiles[x, y] != None)
             {
                 if (_tiles[x, y] == _currentCol)
                 {

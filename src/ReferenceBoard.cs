@@ -144,7 +144,7 @@ namespace ReversiLib
             x = x + xInc;
             y = y + yInc;
 
-            while (x >= 0 && x < width && y >= 0 && y < height && _tiles[x, y] != 0)
+            while (x >= 0 && x < width && y >= 0 && y < height && _tiles[x, y] != None)
             {
                 if (_tiles[x, y] == _currentCol)
                 {
